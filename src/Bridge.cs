@@ -102,14 +102,14 @@ internal sealed class Bridge
 
     /// <summary>
     /// Large values saturate and fractions are cut toward zero. For example, 3000000000 gives
-    /// 2147483647, and 2.9 gives 2.
+    /// 2147483647, -3000000000 gives -2147483648, and 2.9 gives 2.
     /// </summary>
     private static int ToInt(JsonNode? node)
     {
         if (node is JsonValue value)
         {
             if (value.TryGetValue<int>(out var i)) return i;
-            if (value.TryGetValue<long>(out var l)) return (int)Math.Min(l, int.MaxValue);
+            if (value.TryGetValue<long>(out var l)) return (int)Math.Max(Math.Min(l, int.MaxValue), int.MinValue);
             if (value.TryGetValue<double>(out var d)) return (int)Math.Min(d, int.MaxValue);
         }
         return 0;

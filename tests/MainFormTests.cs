@@ -46,6 +46,7 @@ public sealed class MainFormTests : IDisposable
     [InlineData("5", "Tlak Admin (5)")]
     [InlineData("-3", "Tlak Admin")]
     [InlineData("\"abc\"", "Tlak Admin")]
+    [InlineData("-3000000000", "Tlak Admin")]
     [InlineData("3000000000", "Tlak Admin (2147483647)")]
     [InlineData("2.9", "Tlak Admin (2)")]
     public async Task SetBadge_ShowsTheCountInTheTitle(string payload, string title)
