@@ -106,7 +106,8 @@ internal sealed class MainForm : Form, IShell
 
     public void SetFullscreen(bool on)
     {
-        // Normal first: a window that is maximized already keeps its border's working area.
+        // Normal first, so that a window maximized before is maximized again, now without its
+        // border over the whole screen rather than the working area.
         WindowState = FormWindowState.Normal;
         FormBorderStyle = on ? FormBorderStyle.None : FormBorderStyle.Sizable;
         WindowState = on ? FormWindowState.Maximized : FormWindowState.Normal;
