@@ -28,6 +28,9 @@ internal static class GoogleSignIn
 
     private static readonly TimeSpan Timeout = TimeSpan.FromMinutes(4);
 
+    /// <summary>How long one connection may take to send its request line.</summary>
+    private static readonly TimeSpan IdleTimeout = TimeSpan.FromSeconds(5);
+
     public static bool IsConfigured => true;
 
     /// <summary>RFC 3986 unreserved characters, for the state token.</summary>
@@ -110,13 +113,19 @@ internal static class GoogleSignIn
                 var stream = client.GetStream();
                 var buffer = new byte[32 * 1024];
                 var total = 0;
+                // A browser may open a connection ahead and send nothing on it. The token ends no
+                // pending read on .NET Framework, so the connection is closed after IdleTimeout (or
+                // on cancel) and the next accept takes the real redirect.
+                using var idle = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                idle.CancelAfter(IdleTimeout);
+                using var closeIdle = idle.Token.Register(client.Close);
                 // Only the request line is needed. Reading stops at the first CRLF, when 32 KiB
-                // are full, or when the peer closes or fails.
+                // are full, or when the peer closes or fails, or the connection is closed as idle.
                 while (total < buffer.Length)
                 {
                     int read;
                     try { read = await stream.ReadAsync(buffer.AsMemory(total), ct); }
-                    catch (IOException) { break; }
+                    catch (Exception e) when (e is IOException || idle.IsCancellationRequested) { break; }
                     if (read == 0) break;
                     total += read;
                     if (Encoding.ASCII.GetString(buffer, 0, total).Contains("\r\n"))
@@ -141,14 +150,14 @@ internal static class GoogleSignIn
                     "Content-Type: text/html; charset=utf-8\r\n" +
                     $"Content-Length: {body.Length}\r\n" +
                     "Connection: close\r\n\r\n");
-                // Write errors are ignored because the browser may already have gone. The parsed
-                // values are still returned.
+                // Write errors are ignored because the browser may already have gone, or the
+                // connection was closed as idle. The parsed values are still returned.
                 try
                 {
                     await stream.WriteAsync(head, ct);
                     await stream.WriteAsync(body, ct);
                 }
-                catch (IOException) { }
+                catch (Exception e) when (e is IOException || idle.IsCancellationRequested) { }
 
                 if (answered) return values;
             }

@@ -9,11 +9,13 @@ public sealed class GoogleSignInTests
 {
     /// <summary>
     /// One sign-in with the test as the browser: a stray favicon request first, then the relay's
-    /// redirect with the answer ("{state}" stands for the state of this run).
+    /// redirect with the answer ("{state}" stands for the state of this run). With idleFirst, a
+    /// connection that sends nothing comes before both, as a browser's speculative one does.
     /// </summary>
-    private static async Task<GoogleTokens> SignIn(string answer)
+    private static async Task<GoogleTokens> SignIn(string answer, bool idleFirst = false)
     {
         using var http = new HttpClient();
+        using var idle = new TcpClient();
         Task? browser = null;
         var port = 0;
         try
@@ -24,6 +26,7 @@ public sealed class GoogleSignInTests
                 port = int.Parse(query["port"]);
                 browser = Task.Run(async () =>
                 {
+                    if (idleFirst) await idle.ConnectAsync(IPAddress.Loopback, port);
                     var stray = await http.GetAsync($"http://127.0.0.1:{port}/favicon.ico");
                     Assert.Equal(HttpStatusCode.NotFound, stray.StatusCode);
                     await http.GetAsync($"http://127.0.0.1:{port}/?" + answer.Replace("{state}", query["state"]));
@@ -43,6 +46,10 @@ public sealed class GoogleSignInTests
         Assert.Equal(new GoogleTokens("id", "access"), await SignIn("state={state}&idToken=id&accessToken=access"));
         Assert.Equal(new GoogleTokens("id", null), await SignIn("state={state}&idToken=id"));
     }
+
+    [Fact(Timeout = 30000)]
+    public async Task RunAsync_ClosesAnIdleConnection_AndTakesTheRedirectAfterIt() =>
+        Assert.Equal(new GoogleTokens("id", null), await SignIn("state={state}&idToken=id", idleFirst: true));
 
     [Theory]
     [InlineData("state={state}&error=access_denied", "Prihlásenie bolo zrušené.")]
